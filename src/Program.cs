@@ -22,12 +22,17 @@ internal static class Program
         if (args.Contains("--headless", StringComparer.OrdinalIgnoreCase))
             return RunHeadlessAsync(root, config, args).GetAwaiter().GetResult();
 
+#if WINDOWS
         var application = new System.Windows.Application
         {
             ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose
         };
         var form = new MainForm(Path.GetFullPath(root), config);
         return application.Run(form);
+#else
+        Console.Error.WriteLine("La ventana del launcher necesita Windows; usa --headless.");
+        return 1;
+#endif
     }
 
     private static async Task<int> RunHeadlessAsync(string clientRoot, LauncherConfig config, string[] args)
