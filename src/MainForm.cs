@@ -183,7 +183,9 @@ internal sealed class MainForm : Window
         controls.Children.Add(_speedLimitBox);
         var website = new Button { Content = "Official website" };
         website.Click += (_, _) => OpenWebsite();
-        foreach (var control in new Button[] { _pauseButton, website })
+        var appearances = new Button { Content = "Appearances" };
+        appearances.Click += (_, _) => OpenAppearances();
+        foreach (var control in new Button[] { _pauseButton, website, appearances })
         {
             control.Padding = new Thickness(14, 4, 14, 4);
             control.Margin = new Thickness(10, 0, 0, 0);
@@ -654,6 +656,19 @@ internal sealed class MainForm : Window
     {
         try { Process.Start(new ProcessStartInfo { FileName = _config.WebsiteUrl, UseShellExecute = true }); }
         catch (Exception ex) { AppendLog(ex.Message); }
+    }
+
+    private void OpenAppearances()
+    {
+        // The dialog is owned by this window through its handle, released once the dialog closes.
+        var owner = new System.Windows.Forms.NativeWindow();
+        try
+        {
+            owner.AssignHandle(new WindowInteropHelper(this).Handle);
+            ProductionAppearanceForm.ShowDialog(owner, _clientRoot);
+        }
+        catch (Exception ex) { AppendLog(ex.Message); }
+        finally { owner.ReleaseHandle(); }
     }
 
     private static string GetLauncherVersion()
