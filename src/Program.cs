@@ -69,6 +69,9 @@ internal static class Program
                     await service.InstallClientAsync(clientPlan, progress, CancellationToken.None);
                     await clientPauseProbe;
                     Console.WriteLine("CLIENT_INSTALLED=1");
+                    // As in MainForm, the installed client no longer counts as required, so the
+                    // cleanup after the update is not skipped for it.
+                    clientPlan = new ClientBootstrapPlan(clientPlan.Manifest, Array.Empty<ClientFile>());
                 }
                 else if (clientPlan.Required)
                 {
