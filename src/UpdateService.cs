@@ -159,6 +159,7 @@ internal sealed class UpdateService : IDisposable
         var result = UpdateApplyResult.Complete;
         var files = plan.RequiredFiles;
         long total = Math.Max(1, files.Sum(file => file.Size)), before = 0;
+        var launcher = Local(LauncherFileName);
         for (var i = 0; i < files.Count; i++)
         {
             var file = files[i];
@@ -173,7 +174,7 @@ internal sealed class UpdateService : IDisposable
             await DownloadAsync(urls, part, file.Size, file.Sha256, file.Path, "Descargando " + file.Path,
                 $"Archivo {i + 1} de {files.Count}", bytes => (int)((done + bytes) * 100 / total),
                 progress, cancellationToken);
-            if (target.Equals(Local(LauncherFileName), StringComparison.OrdinalIgnoreCase))
+            if (target.Equals(launcher, StringComparison.OrdinalIgnoreCase))
             {
                 progress?.Report(new UpdateProgress(percent, "Preparando reinicio seguro del launcher...",
                     "reemplazo pendiente"));
@@ -294,7 +295,7 @@ internal sealed class UpdateService : IDisposable
             if (clock.Elapsed - reported >= TimeSpan.FromMilliseconds(250) || offset >= size)
             {
                 reported = clock.Elapsed;
-                var remaining = counted == 0 || clock.Elapsed.TotalSeconds < 1
+                var remaining = clock.Elapsed.TotalSeconds < 1
                     ? "calculando tiempo restante"
                     : $"{Math.Ceiling(Math.Max(0, size - offset) * clock.Elapsed.TotalSeconds / counted)} s restantes";
                 progress?.Report(new UpdateProgress(percent(offset), status,
