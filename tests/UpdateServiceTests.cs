@@ -108,13 +108,7 @@ public sealed class UpdateServiceTests
         using var server = new TestServer();
         using var root = new TempRoot();
         using var service = new UpdateService(root.Path);
-        var archive = Zip(("system/l2.exe", [1, 2]), ("system/l2.ini", [3]));
-        server.Files["client.zip"] = archive;
-        var manifest = new ClientManifest
-        {
-            Archives = [new() { FileName = "client.zip", Size = archive.Length, Sha256 = TempRoot.Hex(archive), Urls = [server.Url + "client.zip"] }],
-            Files = [new() { Path = "system/l2.exe", Size = 2 }, new() { Path = "system/l2.ini", Size = 1 }]
-        };
+        var manifest = ServedClient(server, ("system/l2.exe", [1, 2]), ("system/l2.ini", [3]));
         var plan = service.PlanClient(manifest);
         Assert.True(plan.Required);
 
@@ -133,13 +127,8 @@ public sealed class UpdateServiceTests
         using var server = new TestServer();
         using var root = new TempRoot();
         using var service = new UpdateService(root["client"]);
-        var archive = Zip(("../outside.txt", [1]));
-        server.Files["client.zip"] = archive;
-        var manifest = new ClientManifest
-        {
-            Archives = [new() { FileName = "client.zip", Size = archive.Length, Sha256 = TempRoot.Hex(archive), Urls = [server.Url + "client.zip"] }],
-            Files = [new() { Path = "outside.txt", Size = 1 }]
-        };
+        var manifest = ServedClient(server, ("../outside.txt", [1]));
+        manifest.Files[0].Path = "outside.txt";
 
         await Assert.ThrowsAsync<InvalidDataException>(() => service.InstallClientAsync(service.PlanClient(manifest), null));
 
@@ -171,13 +160,19 @@ public sealed class UpdateServiceTests
         Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(0.5), clock.Elapsed.ToString());
     }
 
-    private static byte[] Zip(params (string Name, byte[] Bytes)[] entries)
+    /// <summary>Serves the entries as client.zip and describes them in a client manifest.</summary>
+    private static ClientManifest ServedClient(TestServer server, params (string Name, byte[] Bytes)[] entries)
     {
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
             foreach (var (name, bytes) in entries)
                 using (var entry = zip.CreateEntry(name).Open())
                     entry.Write(bytes);
-        return stream.ToArray();
+        var archive = server.Files["client.zip"] = stream.ToArray();
+        return new ClientManifest
+        {
+            Archives = [new() { FileName = "client.zip", Size = archive.Length, Sha256 = TempRoot.Hex(archive), Urls = [server.Url + "client.zip"] }],
+            Files = entries.Select(entry => new ClientFile { Path = entry.Name, Size = entry.Bytes.Length }).ToList()
+        };
     }
 }
