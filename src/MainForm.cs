@@ -450,12 +450,13 @@ internal sealed class MainForm : Window
                 return;
             }
             SetStatus("Update installed and verified");
-            _updateButton.Caption = "Check"; _playButton.IsEnabled = GameExists();
+            _updateButton.Caption = "Check";
             // Applied files are checked again against the manifest. If anything is still required,
-            // this counts as a failure and offers Retry.
+            // this counts as a failure and offers Retry; Play is enabled only once the check passes.
             _plan = await _updateService.CheckAsync(_config.ManifestUrls(), Progress());
             if (_plan.RequiredFiles.Count != 0)
                 throw new InvalidDataException("Final verification requires retrying the update.");
+            _playButton.IsEnabled = GameExists();
             await CleanupVerifiedAsync();
             _versionLabel.Text = "Published version: " + _plan.Manifest.Version;
             AppendLog("The client is ready.");
