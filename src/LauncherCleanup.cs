@@ -68,6 +68,7 @@ internal static class LauncherCleanup
         var name = Path.GetFileName(path);
         return kept.Contains(path) || !LauncherMaintenance.SafePath(root, path)
                || name.Contains(".before-", StringComparison.OrdinalIgnoreCase)
+               && !PendingMarkers.Any(marker => name.Contains(marker, StringComparison.Ordinal))
                || name.EndsWith(".lock", StringComparison.OrdinalIgnoreCase)
                || KeptNames.Contains(name, StringComparer.OrdinalIgnoreCase);
     }

@@ -63,9 +63,10 @@ internal static class ProductionAppearance
         if (!Matches(root, selected)) throw new IOException("Falta una apariencia o está alterada. Pulsa REVISAR.");
         if (activeHash == selected.Hash) return;
         var backup = Target(root, "system/Chargrp.dat.before-production-appearance-v1");
-        // The first backup is never replaced; an existing one is kept only if it is recognised.
+        // The first backup is never replaced; an existing one is kept only if it is recognised. A new
+        // one is written through Atomic, so a failed copy never takes the backup's name.
         if (File.Exists(backup)) { if (!Known(Hash(backup))) throw new IOException("Respaldo de apariencia desconocido. Se conserva."); }
-        else { using (var input = File.OpenRead(active)) using (var output = new FileStream(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { input.CopyTo(output); output.Flush(true); } if (Hash(backup) != activeHash) throw new IOException("No se pudo verificar el respaldo."); }
+        else { Atomic(root, backup, File.ReadAllBytes(active)); if (Hash(backup) != activeHash) throw new IOException("No se pudo verificar el respaldo."); }
         // Hashing the bytes in memory ensures the written content is exactly the verified content.
         var bytes = File.ReadAllBytes(Target(root, selected.Path)); if (Convert.ToHexString(SHA256.HashData(bytes)) != selected.Hash || Hash(active) != activeHash) throw new IOException("La apariencia cambió durante la preparación.");
         Closed(); Atomic(root, active, bytes); if (Hash(active) != selected.Hash) throw new IOException("Falló la verificación de apariencia.");

@@ -78,8 +78,8 @@ internal static class TavernNativeLoad
             if(raw.Position!=raw.Length)throw new IOException("Unexpected tavern patch data.");
             Validate(root,true);
             // Existing recovery copies are not rewritten, because Validate has already verified
-            // them.
-            foreach(var file in rows){var live=Local(root,file.Path);var backup=Local(root,file.Path+Suffix);if(Hash(live)!=file.Before)throw new IOException("Tavern source changed during preparation.");if(!File.Exists(backup)){using var s=File.OpenRead(live);using var d=new FileStream(backup,FileMode.CreateNew,FileAccess.Write,FileShare.None);s.CopyTo(d);d.Flush(true);}}
+            // them. A new one goes through CopyKnown, so a failed copy never takes its final name.
+            foreach(var file in rows){var live=Local(root,file.Path);var backup=Local(root,file.Path+Suffix);if(Hash(live)!=file.Before)throw new IOException("Tavern source changed during preparation.");if(!File.Exists(backup))CopyKnown(live,backup,file.Before);}
             Validate(root,true);Stopped();
             // Each file is re-hashed immediately before replacement. The activated list lets the
             // catch block restore, in reverse order, only files that now hold compact content.

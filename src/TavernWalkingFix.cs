@@ -368,27 +368,15 @@ internal static class TavernWalkingFix
                     root,
                     file.Path + Suffix
                 );
-                // CreateNew never overwrites; an existing backup was already checked against
-                // Before.
+                // An existing backup was already checked against Before; a new one is written and
+                // verified under a pending name first, so a failed copy never takes its final name.
                 if (!File.Exists(backup))
                 {
-                    using (
-                        var input =
-                            File.OpenRead(target)
-                    )
-                    using (
-                        var output =
-                            new FileStream(
-                                backup,
-                                FileMode.CreateNew,
-                                FileAccess.Write,
-                                FileShare.None
-                            )
-                    )
-                    {
-                        input.CopyTo(output);
-                        output.Flush(true);
-                    }
+                    CopyKnown(
+                        target,
+                        backup,
+                        file.Before
+                    );
                 }
 
                 if (

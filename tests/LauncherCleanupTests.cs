@@ -6,6 +6,7 @@ public sealed class LauncherCleanupTests
     [
         $"{UpdateService.DownloadFolder}/0a1b.part",
         "system/HydraTown32327.u.walking-pending-0f",
+        "system/HydraTown32327.u.before-tavern-walking-v1.walking-pending-1e",
         ".tavern-load-stage-1c/Animations/HydraTavern_LineageNPCs2.ukx",
         "DalviRel.exe.next",
     ];
