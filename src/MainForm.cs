@@ -75,7 +75,7 @@ internal sealed class MainForm : Window
         // The window is never wider than 1080 px and always fits inside 94% of the work area's
         // width and 92% of its height. On a 1920×1040 work area the factors are 0.653, 1.09 and
         // 1.007, so the 0.653 cap wins and the window is about 1080×620.
-        const double NativeScale = 1080d / 1655d;
+        const double NativeScale = 1080d / SplashWidth;
         double scale = Math.Min(NativeScale, Math.Min(work.Width * .94 / SplashWidth, work.Height * .92 / SplashHeight));
         Width = SplashWidth * scale; Height = SplashHeight * scale;
         // The window icon comes from the running executable. It is skipped when ProcessPath is

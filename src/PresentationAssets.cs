@@ -138,7 +138,7 @@ internal sealed class SplashAction : Button
 
     private void DrawCaption(DrawingContext drawingContext, string label, Rect bounds, double size)
     {
-        var text = new FormattedText(label, System.Globalization.CultureInfo.InvariantCulture,
+        var text = new FormattedText(label, CultureInfo.InvariantCulture,
             FlowDirection.LeftToRight, Typeface, size, CaptionBrush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
         // Text wider than its box gets a negative offset and overflows equally on both sides.
         drawingContext.DrawText(text, new Point(bounds.X + (bounds.Width - text.Width) / 2,
@@ -242,10 +242,10 @@ internal sealed class SplashFireProgress : ProgressBar
         // slow the flame. It runs at 12 frames per second and loops every 5 seconds; a paused bar
         // shows frame 0.
         var frame = _animation.IsEnabled ? (int)(_clock.ElapsedMilliseconds * 12 / 1000 % FrameCount) : 0;
-        var displayHeight = height * FrameWidth / FrameHeight;
+        var displayWidth = height * FrameWidth / FrameHeight;
         // Tiles step by 96/112 of their drawn width, so neighbours overlap. At height 63 each tile
         // is drawn 112 wide and placed every 96.
-        var tileWidth = displayHeight * 96.0 / 112;
+        var tileWidth = displayWidth * 96.0 / FrameWidth;
         drawingContext.PushClip(new RectangleGeometry(new Rect(0, 0, fillWidth, height)));
         // The source's stone edge and alpha fade are side-specific; repeat it
         // mirrored instead of exposing a seam between adjacent progress tiles.
@@ -254,11 +254,11 @@ internal sealed class SplashFireProgress : ProgressBar
             var x = position * tileWidth;
             var mirrored = position % 2 != 0;
             // Flipping around the tile's own centre mirrors it in place.
-            if (mirrored) drawingContext.PushTransform(new ScaleTransform(-1, 1, x + displayHeight / 2, 0));
+            if (mirrored) drawingContext.PushTransform(new ScaleTransform(-1, 1, x + displayWidth / 2, 0));
             // Evenly spaced frames would move together. A small per-tile
             // offset keeps the burning motion while filling a single element.
             drawingContext.DrawImage(_frames[(frame + position * 9) % FrameCount],
-                new Rect(x, 0, displayHeight, height));
+                new Rect(x, 0, displayWidth, height));
             if (mirrored) drawingContext.Pop();
         }
         drawingContext.DrawRectangle(LineBrush, null, new Rect(0, height - 1, fillWidth, 1));
