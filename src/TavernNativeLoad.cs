@@ -17,16 +17,16 @@ internal static class TavernNativeLoad
     static string Local(string root,string relative){var d=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);var p=Path.GetFullPath(Path.Combine(d,relative.Replace('/',Path.DirectorySeparatorChar)));if(!p.StartsWith(d+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("Invalid tavern load resource path.");NoLinks(p);return p;}
     static void NoLinks(string path){for(var c=Path.GetFullPath(path);c!=null;c=Path.GetDirectoryName(c))if((File.Exists(c)||Directory.Exists(c))&&(File.GetAttributes(c)&FileAttributes.ReparsePoint)!=0)throw new IOException("Redirected tavern resource path rejected.");}
     static void Stopped(){ if(VillageGameProcess.RunningCount()!=0) throw new IOException("Close the game before optimizing tavern resources.");}
-    static void Validate(string root,bool apply){foreach(var f in Files){var p=Local(root,f.Path);var b=Local(root,f.Path+Suffix);var hasB=File.Exists(b);
+    static void Validate(string root,bool apply){foreach(var f in Files){var p=Local(root,f.Path);var b=Local(root,f.Path+Suffix);var hasBackup=File.Exists(b);
         // A recovery copy that no longer matches the original exactly stops everything.
-        if(hasB&&(new FileInfo(b).Length!=f.BeforeSize||Hash(b)!=f.Before))throw new IOException("Tavern load recovery changed; preserved: "+f.Path);
+        if(hasBackup&&(new FileInfo(b).Length!=f.BeforeSize||Hash(b)!=f.Before))throw new IOException("Tavern load recovery changed; preserved: "+f.Path);
         if(!File.Exists(p)){if(apply)throw new IOException("Missing tavern resource: "+f.Path);continue;}
         // PipelineHash is accepted only when restoring, and only at BeforeSize length.
-        var h=Hash(p);var l=new FileInfo(p).Length;var at=h==f.Before&&l==f.BeforeSize;var aa=h==f.After&&l==f.AfterSize;var pa=!apply&&h==f.PipelineHash&&l==f.BeforeSize;
+        var h=Hash(p);var l=new FileInfo(p).Length;var isOriginal=h==f.Before&&l==f.BeforeSize;var isCompact=h==f.After&&l==f.AfterSize;var isPipeline=!apply&&h==f.PipelineHash&&l==f.BeforeSize;
         // Unrecognised content is left alone only when restoring and no recovery copy exists.
-        if(!at&&!aa&&!pa){if(apply||hasB)throw new IOException("Unknown tavern resource; preserved: "+f.Path);continue;}
+        if(!isOriginal&&!isCompact&&!isPipeline){if(apply||hasBackup)throw new IOException("Unknown tavern resource; preserved: "+f.Path);continue;}
         // A compact file without its recovery copy could never be put back.
-        if(aa&&!hasB)throw new IOException("Missing tavern load recovery: "+f.Path);}}
+        if(isCompact&&!hasBackup)throw new IOException("Missing tavern load recovery: "+f.Path);}}
     /// <summary>
     /// The copy is written to a sibling temp file and hash-checked before it replaces the target.
     /// The temp file is removed on any failure.
