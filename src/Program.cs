@@ -8,7 +8,7 @@ namespace ObdaVik.Launcher;
 
 internal static class Program
 {
-    [System.STAThread]
+    [STAThread]
     private static int Main(string[] args)
     {
         // Handled before root and config are read, so the staged copy finishing a self-update

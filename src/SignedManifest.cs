@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace ObdaVik.Launcher;
 
@@ -114,7 +115,7 @@ internal sealed class PatchFile
     /// <summary>
     /// Null Mirrors are left out of the signed bytes, but an empty list is still written.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<string>? Mirrors { get; set; }
 }
 
