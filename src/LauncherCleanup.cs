@@ -13,7 +13,8 @@ internal static class LauncherCleanup
     internal sealed record Result(IReadOnlyList<Item> Items, long Bytes, string? Skipped);
 
     private static readonly string[] PendingMarkers = [".walking-pending-", ".load-pending-", ".appearance-write-"];
-    private static readonly string[] LauncherCopies = ["DalviRel.exe.next", "DalviRel.exe.previous"];
+    private static readonly string[] LauncherCopies =
+        [SelfUpdater.LauncherFileName + ".next", SelfUpdater.LauncherFileName + ".previous"];
     private static readonly string[] KeptNames =
         [".appearance-catalogue-choice.json", "launcher-config.json", "launcher-self-update.log"];
 

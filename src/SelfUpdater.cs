@@ -13,7 +13,7 @@ namespace ObdaVik.Launcher;
 /// </summary>
 internal static class SelfUpdater
 {
-    private const string LauncherFileName = "DalviRel.exe";
+    internal const string LauncherFileName = "DalviRel.exe";
     public static void Start(UpdateApplyResult update, bool relaunch)
     {
         // Every field is needed because each becomes a command-line argument of the staged copy.

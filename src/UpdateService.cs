@@ -15,7 +15,6 @@ namespace ObdaVik.Launcher;
 /// </summary>
 internal sealed class UpdateService : IDisposable
 {
-    private const string LauncherFileName = "DalviRel.exe";
     /// <summary>
     /// Partial downloads, client archives and the staged launcher all stay in this folder under the
     /// client root, which is where LauncherCleanup looks for them.
@@ -159,7 +158,7 @@ internal sealed class UpdateService : IDisposable
         var result = UpdateApplyResult.Complete;
         var files = plan.RequiredFiles;
         long total = Math.Max(1, files.Sum(file => file.Size)), before = 0;
-        var launcher = Local(LauncherFileName);
+        var launcher = Local(SelfUpdater.LauncherFileName);
         for (var i = 0; i < files.Count; i++)
         {
             var file = files[i];
@@ -178,7 +177,7 @@ internal sealed class UpdateService : IDisposable
             {
                 progress?.Report(new UpdateProgress(percent, "Preparando reinicio seguro del launcher...",
                     "reemplazo pendiente"));
-                var staged = Local(DownloadFolder + "/" + LauncherFileName);
+                var staged = Local(DownloadFolder + "/" + SelfUpdater.LauncherFileName);
                 File.Move(part, staged, overwrite: true);
                 result = new UpdateApplyResult(true, staged, target, file.Sha256);
                 continue;
